@@ -1,0 +1,107 @@
+using System.Text;
+using Encoder.Models;
+using Encoder.Services;
+using Xunit;
+
+namespace Encoder.Tests;
+
+public class AudioEngineTests
+{
+    private const string Accepted = "HTTP/1.0 200 OK\r\n\r\n";
+
+    private static EncoderTarget IcecastTarget(TestServer server) =>
+        new() { Name = "Test", Host = "127.0.0.1", Port = server.Port, MountOrStreamId = "/live", Password = "gizli" };
+
+    private static TestConnection WaitForMp3(TestServer server)
+    {
+        TestSupport.WaitUntil(() => server.Connections.Count == 1 && server.Connections[0].Data.Length > 4_000, "MP3 data at the server");
+        var connection = server.Connections[0];
+        TestSupport.AssertMp3Frames(connection.Data);
+        return connection;
+    }
+
+    [Fact]
+    public void CapturedAudioReachesTheLevelMeter()
+    {
+        using var engine = new AudioEngine();
+        var peak = 0f;
+        engine.LevelChanged += level => peak = Math.Max(peak, level);
+
+        engine.StartAudio(null, TestSupport.WriteToneWav(48_000, 2));
+
+        TestSupport.WaitUntil(() => peak > 0.1f, "a level above 0");
+    }
+
+    [Fact]
+    public void UnknownDeviceAndBroadcastWithoutAudioAreRefused()
+    {
+        using var engine = new AudioEngine();
+
+        var error = Assert.Throws<InvalidOperationException>(() => engine.StartAudio(null, "/yok/cihaz.wav"));
+        Assert.StartsWith("Ses kartı yakalama açılamadı:", error.Message);
+        Assert.Throws<InvalidOperationException>(() => engine.StartBroadcast([new EncoderTarget()], 100));
+    }
+
+    [Fact]
+    public void BroadcastsMp3ToIcecast()
+    {
+        using var server = new TestServer(_ => Accepted);
+        using var engine = new AudioEngine();
+        var target = IcecastTarget(server);
+        engine.StartAudio(null, TestSupport.WriteToneWav(44_100, 2));
+
+        var results = engine.StartBroadcast([target], 85);
+
+        Assert.Equal(["Test: başladı"], results);
+        Assert.Equal("Yayında", target.Status);
+        var connection = WaitForMp3(server);
+        Assert.Equal("SOURCE /live HTTP/1.0", connection.FirstLine);
+        Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("source:gizli")) + "\r\n", connection.Head);
+    }
+
+    [Fact]
+    public void RefusedLoginMarksTheTargetWithTheServersAnswer()
+    {
+        using var server = new TestServer(_ => "HTTP/1.0 401 Unauthorized\r\n\r\n");
+        using var engine = new AudioEngine();
+        var target = IcecastTarget(server);
+        engine.StartAudio(null, null);
+
+        engine.StartBroadcast([target], 85);
+
+        Assert.StartsWith("Hata:", target.Status);
+        Assert.Contains("401 Unauthorized", target.Status);
+        Assert.Null(target.StartedAt);
+    }
+
+    [Fact]
+    public void BroadcastingTargetWithRecordingLeavesMp3File()
+    {
+        using var server = new TestServer(_ => Accepted);
+        using var engine = new AudioEngine();
+        var folder = TestSupport.NewFolder();
+        var target = IcecastTarget(server);
+        target.Recording = new RecordingSettings { IsEnabled = true, OutputFolder = folder, EndTime = "23:59:59" };
+        engine.StartAudio(null, TestSupport.WriteToneWav(44_100, 2));
+
+        engine.StartBroadcast([target], 85);
+        TestSupport.WaitUntil(() => Directory.GetFiles(folder).Any(file => new FileInfo(file).Length > 4_000), "a recorded file");
+        engine.StopAudio();
+
+        TestSupport.AssertMp3Frames(File.ReadAllBytes(Assert.Single(Directory.GetFiles(folder))));
+    }
+
+    [Theory]
+    [InlineData(22_050, 1)]
+    [InlineData(44_100, 6)]
+    public void OtherInputFormatsReachTheServerAsMp3(int sampleRate, int channels)
+    {
+        using var server = new TestServer(_ => Accepted);
+        using var engine = new AudioEngine();
+        engine.StartAudio(null, TestSupport.WriteToneWav(sampleRate, channels));
+
+        engine.StartBroadcast([IcecastTarget(server)], 85);
+
+        WaitForMp3(server);
+    }
+}
