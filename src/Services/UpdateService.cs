@@ -9,6 +9,8 @@ namespace Encoder.Services;
 public sealed class UpdateService
 {
     private const string UpdateEndpoint = "https://updates.vendor.example/api/update.php";
+    // ENCODER_UPDATE_URL points the check at another update server.
+    private readonly string _updateEndpoint = Environment.GetEnvironmentVariable("ENCODER_UPDATE_URL") ?? UpdateEndpoint;
     private readonly HttpClient _httpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(6)
@@ -23,7 +25,7 @@ public sealed class UpdateService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<ApiUpdateResponse>(UpdateEndpoint, cancellationToken);
+            var response = await _httpClient.GetFromJsonAsync<ApiUpdateResponse>(_updateEndpoint, cancellationToken);
             // A missing or blank version is reported as "no info" rather than as an error.
             if (response is null || string.IsNullOrWhiteSpace(response.LatestVersion))
             {
