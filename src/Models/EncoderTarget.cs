@@ -72,9 +72,9 @@ public sealed class EncoderTarget : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The "hh" format wraps at 24 hours and drops whole days, e.g. 25 hours shows as 01:00:00.
+    /// Shows the total hours, so 25 hours on air shows as 25:00:00.
     /// </summary>
-    public string RuntimeText => StartedAt is null ? "00:00:00" : (DateTime.Now - StartedAt.Value).ToString(@"hh\:mm\:ss");
+    public string RuntimeText => StartedAt is null ? "00:00:00" : FormatRuntime(DateTime.Now - StartedAt.Value);
 
     /// <summary>
     /// Copies the Id, so the clone stands for the same stream; Recording and the waveform
@@ -141,6 +141,8 @@ public sealed class EncoderTarget : INotifyPropertyChanged
             WaveformBars[index] = Math.Round(height, 1);
         }
     }
+
+    private static string FormatRuntime(TimeSpan elapsed) => $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
 
     private static ObservableCollection<double> CreateDefaultWaveform() =>
         new(Enumerable.Range(0, 24).Select(index => 4d + index % 5));

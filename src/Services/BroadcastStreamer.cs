@@ -669,8 +669,8 @@ public sealed class BroadcastStreamer : IDisposable
     }
 
     /// <summary>
-    /// A non-empty stream name always wins over the song title; the song title is used only when
-    /// the stream name is empty, and the description only when both are empty.
+    /// "{stream name} - {song title}" when both are set; with only one of them, that one; the
+    /// description only when both are empty.
     /// </summary>
     private static string BuildMetadataTitle(Models.EncoderTarget settings, string songTitle)
     {
@@ -680,7 +680,7 @@ public sealed class BroadcastStreamer : IDisposable
 
         if (!string.IsNullOrWhiteSpace(artist))
         {
-            return artist;
+            return string.IsNullOrWhiteSpace(track) ? artist : $"{artist} - {track}";
         }
 
         if (string.IsNullOrWhiteSpace(track))
