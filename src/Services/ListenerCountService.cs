@@ -92,7 +92,8 @@ public sealed class ListenerCountService
         {
             try
             {
-                var uri = new UriBuilder("http", target.Host.Trim(), target.Port, path).Uri;
+                // Resolved against the host's root so that the "?sid=" of the path stays a query.
+                var uri = new Uri(new UriBuilder("http", target.Host.Trim(), target.Port).Uri, path);
                 var body = await _httpClient.GetStringAsync(uri, cancellationToken);
 
                 if (path.StartsWith("/stats", StringComparison.OrdinalIgnoreCase))
