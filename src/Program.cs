@@ -30,7 +30,7 @@ var settings = settingsStore.Load();
 var update = await new UpdateService().CheckAsync();
 Console.WriteLine(update.UpdateAvailable ? $"Yeni sürüm: {update.LatestVersion} {update.DownloadUrl}" : update.Message);
 
-using var engine = new AudioEngine();
+var engine = new AudioEngine();
 engine.StatusChanged += message =>
 {
     var entry = new LogEntry { Message = message };

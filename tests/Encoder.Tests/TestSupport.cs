@@ -17,8 +17,11 @@ internal static class TestSupport
     internal static void UseTemporaryAppData() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
 
+    /// <summary>
+    /// The program's own folder there, which SettingsStore and LicenseService create.
+    /// </summary>
     public static string AppDataFolder =>
-        Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "BRAVANIA Encoder");
+        Directory.GetDirectories(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!).Single();
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("encoder-tests-").FullName;
 
