@@ -1,4 +1,3 @@
-using System.Text;
 using Encoder.Models;
 using Encoder.Services;
 using Xunit;
@@ -56,7 +55,7 @@ public class AudioEngineTests
         Assert.Equal("Yayında", target.Status);
         var connection = WaitForMp3(server);
         Assert.Equal("SOURCE /live HTTP/1.0", connection.FirstLine);
-        Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("source:gizli")) + "\r\n", connection.Head);
+        Assert.Contains(TestSupport.BasicAuth("source:gizli"), connection.Head);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Web;
 using Encoder.Models;
 using Encoder.Services;
@@ -32,9 +31,6 @@ public class MetadataTests
         return (parts[0], HttpUtility.ParseQueryString(parts.Length > 1 ? parts[1] : string.Empty));
     }
 
-    private static string BasicAuth(string credentials) =>
-        "Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials)) + "\r\n";
-
     [Fact]
     public async Task IcecastGetsStreamNameAndSongTitle()
     {
@@ -50,7 +46,7 @@ public class MetadataTests
         Assert.Equal("updinfo", query["mode"]);
         Assert.Equal("/live", query["mount"]);
         Assert.Equal("Radyo Bir - Şarkı", query["song"]);
-        Assert.Contains(BasicAuth("source:gizli"), get.Head);
+        Assert.Contains(TestSupport.BasicAuth("source:gizli"), get.Head);
     }
 
     [Fact]
@@ -72,7 +68,7 @@ public class MetadataTests
         Assert.Equal(("gizli", null), (attempts[0].Query["pass"], attempts[0].Query["sid"]));
         Assert.Equal(("gizli", "1"), (attempts[1].Query["pass"], attempts[1].Query["sid"]));
         Assert.Null(attempts[2].Query["pass"]);
-        Assert.Contains(BasicAuth("source:gizli"), Gets(server)[2].Head);
+        Assert.Contains(TestSupport.BasicAuth("source:gizli"), Gets(server)[2].Head);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Text;
 using Encoder.Models;
 using Encoder.Services;
 using NAudio.Wave;
@@ -14,9 +13,6 @@ public class SourceLoginTests
     {
         ServerType = serverType, Host = "127.0.0.1", Port = server.Port, Password = "gizli"
     };
-
-    private static string BasicAuth(string credentials) =>
-        "Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials)) + "\r\n";
 
     private static BroadcastStreamer Start(EncoderTarget target)
     {
@@ -40,7 +36,7 @@ public class SourceLoginTests
     public void ShoutcastHttpSourceLoginFollowsARefusedV1Login()
     {
         using var server = new TestServer(head =>
-            head.StartsWith("SOURCE /stream?sid=2 HTTP/1.0\r\n") && head.Contains(BasicAuth("source:gizli")) ? "HTTP/1.0 200 OK\r\n\r\n" : "invalid password\r\n");
+            head.StartsWith("SOURCE /stream?sid=2 HTTP/1.0\r\n") && head.Contains(TestSupport.BasicAuth("source:gizli")) ? "HTTP/1.0 200 OK\r\n\r\n" : "invalid password\r\n");
         var target = Target(server);
         target.MountOrStreamId = "sid=2";
 
@@ -60,7 +56,7 @@ public class SourceLoginTests
         var error = Assert.Throws<InvalidOperationException>(() => Start(target));
 
         Assert.Equal(2, server.Connections.Count);
-        Assert.Contains(BasicAuth("dj1:gizli"), server.Connections[0].Head);
+        Assert.Contains(TestSupport.BasicAuth("dj1:gizli"), server.Connections[0].Head);
         Assert.Equal("gizli", server.Connections[1].FirstLine);
         Assert.Contains("DJ kullanıcı denemesi: Shoutcast yanıtı: HTTP/1.0 401 Unauthorized", error.Message);
         Assert.Contains("Legacy deneme: Shoutcast yanıtı: HTTP/1.0 401 Unauthorized", error.Message);

@@ -23,6 +23,9 @@ internal static class TestSupport
     public static string AppDataFolder =>
         Directory.GetDirectories(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!).Single();
 
+    public static string BasicAuth(string credentials) =>
+        "Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials)) + "\r\n";
+
     public static string NewFolder() => Directory.CreateTempSubdirectory("encoder-tests-").FullName;
 
     public static string WriteToneWav(int sampleRate, int channels, double seconds = 1)
