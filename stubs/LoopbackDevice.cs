@@ -71,7 +71,7 @@ namespace NAudio.Wave
             }
 
             using var reader = new WaveFileReader(device.WavPath);
-            WaveFormat = reader.WaveFormat;
+            WaveFormat = reader.WaveFormat.Encoding == WaveFormatEncoding.Extensible ? StandardFormat(reader.WaveFormat) : reader.WaveFormat;
             _audio = new byte[reader.Length];
             reader.ReadExactly(_audio);
         }
@@ -104,6 +104,17 @@ namespace NAudio.Wave
         }
 
         public void Dispose() => StopRecording();
+
+        /// <summary>
+        /// An extensible format in its plain PCM or IEEE-float form, as Windows' capture hands it on.
+        /// The sub-format GUID, after the valid bits and the channel mask, starts with that format's tag.
+        /// </summary>
+        private static WaveFormat StandardFormat(WaveFormat format)
+        {
+            var encoding = (WaveFormatEncoding)BitConverter.ToUInt16(((WaveFormatExtraData)format).ExtraData, 6);
+            return WaveFormat.CreateCustomFormat(encoding, format.SampleRate, format.Channels,
+                format.AverageBytesPerSecond, format.BlockAlign, format.BitsPerSample);
+        }
 
         private async Task Play(CancellationToken token)
         {

@@ -31,7 +31,9 @@ internal static class TestSupport
     public static string WriteToneWav(int sampleRate, int channels, double seconds = 1)
     {
         var path = Path.Combine(NewFolder(), "tone.wav");
-        using var writer = new WaveFileWriter(path, new WaveFormat(sampleRate, 16, channels));
+        // More than two channels are written in the extensible format, as such files are.
+        var format = channels > 2 ? new WaveFormatExtensible(sampleRate, 16, channels) : new WaveFormat(sampleRate, 16, channels);
+        using var writer = new WaveFileWriter(path, format);
         for (var frame = 0; frame < sampleRate * seconds; frame++)
         {
             var sample = (float)(0.5 * Math.Sin(2 * Math.PI * 440 * frame / sampleRate));
