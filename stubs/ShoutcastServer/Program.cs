@@ -1,6 +1,7 @@
 // Stand-in for a Shoutcast server, which cannot be had on this machine. It listens on 127.0.0.1 and
-// does what the encoder expects of such a server: v1 (bare password) and HTTP SOURCE logins, stream
-// data relayed to listeners, /stats and /7.html listener counts, and /admin.cgi song titles.
+// does what the encoder expects of such a server: v1 (bare password) and HTTP SOURCE logins, one
+// source a stream, stream data relayed to listeners, /stats and /7.html listener counts, and
+// /admin.cgi song titles.
 // Start: dotnet run --project stubs/ShoutcastServer -- <port> <password>
 using System.Collections.Concurrent;
 using System.Net;
@@ -61,12 +62,25 @@ internal sealed class ShoutcastServer(string password)
                     return;
                 }
 
+                var sid = StreamId(Query(firstLine.Split(' ')[1]));
+                if (!Claim(sid))
+                {
+                    Refuse(client, "HTTP/1.0 403 Stream In Use\r\n\r\n");
+                    return;
+                }
+
                 Write(network, "HTTP/1.0 200 OK\r\n\r\n");
-                ReceiveSource(network, StreamId(Query(firstLine.Split(' ')[1])), headers);
+                ReceiveSource(network, sid, headers);
             }
             else if (IsPassword(firstLine))
             {
                 // Shoutcast v1: the first line is the bare password, and the stream is stream 1.
+                if (!Claim(1))
+                {
+                    Refuse(client, "Stream In Use\r\n");
+                    return;
+                }
+
                 Write(network, "OK2\r\nicy-caps:11\r\n\r\n");
                 ReceiveSource(network, 1, ReadHeaders(network));
             }
@@ -177,7 +191,6 @@ internal sealed class ShoutcastServer(string password)
         var stream = Stream(sid);
         stream.Title = headers.GetValueOrDefault("icy-name") ?? headers.GetValueOrDefault("ice-name") ?? string.Empty;
         stream.Bitrate = headers.GetValueOrDefault("icy-br") ?? "0";
-        stream.SourceConnected = true;
         Console.WriteLine($"Yayın {sid}: kaynak bağlandı ({stream.Title})");
         try
         {
@@ -199,6 +212,24 @@ internal sealed class ShoutcastServer(string password)
         {
             stream.SourceConnected = false;
             Console.WriteLine($"Yayın {sid}: kaynak ayrıldı");
+        }
+    }
+
+    /// <summary>
+    /// Takes the stream for a new source, unless it already has one: a stream has one source.
+    /// </summary>
+    private bool Claim(int sid)
+    {
+        var stream = Stream(sid);
+        lock (stream)
+        {
+            if (stream.SourceConnected)
+            {
+                return false;
+            }
+
+            stream.SourceConnected = true;
+            return true;
         }
     }
 
