@@ -62,27 +62,14 @@ internal sealed class ShoutcastServer(string password)
                     return;
                 }
 
-                var sid = StreamId(Query(firstLine.Split(' ')[1]));
-                if (!Claim(sid))
-                {
-                    Refuse(client, "HTTP/1.0 403 Stream In Use\r\n\r\n");
-                    return;
-                }
-
-                Write(network, "HTTP/1.0 200 OK\r\n\r\n");
-                ReceiveSource(network, sid, headers);
+                ReceiveSource(client, StreamId(Query(firstLine.Split(' ')[1])),
+                    "HTTP/1.0 200 OK\r\n\r\n", "HTTP/1.0 403 Stream In Use\r\n\r\n", headers);
             }
             else if (IsPassword(firstLine))
             {
-                // Shoutcast v1: the first line is the bare password, and the stream is stream 1.
-                if (!Claim(1))
-                {
-                    Refuse(client, "Stream In Use\r\n");
-                    return;
-                }
-
-                Write(network, "OK2\r\nicy-caps:11\r\n\r\n");
-                ReceiveSource(network, 1, ReadHeaders(network));
+                // Shoutcast v1: the first line is the bare password, the stream is stream 1, and
+                // the headers follow the answer.
+                ReceiveSource(client, 1, "OK2\r\nicy-caps:11\r\n\r\n", "Stream In Use\r\n", null);
             }
             else
             {
@@ -186,14 +173,28 @@ internal sealed class ShoutcastServer(string password)
         }
     }
 
-    private void ReceiveSource(NetworkStream network, int sid, Dictionary<string, string> headers)
+    /// <summary>
+    /// A stream takes one source, so a login for a stream that has one gets the refusal. Otherwise
+    /// the source gets the answer and what it sends is relayed; the stream is free again once the
+    /// source leaves, however it leaves.
+    /// </summary>
+    private void ReceiveSource(TcpClient client, int sid, string answer, string refusal, Dictionary<string, string>? headers)
     {
         var stream = Stream(sid);
-        stream.Title = headers.GetValueOrDefault("icy-name") ?? headers.GetValueOrDefault("ice-name") ?? string.Empty;
-        stream.Bitrate = headers.GetValueOrDefault("icy-br") ?? "0";
-        Console.WriteLine($"Yayın {sid}: kaynak bağlandı ({stream.Title})");
+        if (!Claim(stream))
+        {
+            Refuse(client, refusal);
+            return;
+        }
+
+        var network = client.GetStream();
         try
         {
+            Write(network, answer);
+            headers ??= ReadHeaders(network);
+            stream.Title = headers.GetValueOrDefault("icy-name") ?? headers.GetValueOrDefault("ice-name") ?? string.Empty;
+            stream.Bitrate = headers.GetValueOrDefault("icy-br") ?? "0";
+            Console.WriteLine($"Yayın {sid}: kaynak bağlandı ({stream.Title})");
             var buffer = new byte[16_384];
             int read;
             while ((read = network.Read(buffer)) > 0)
@@ -215,12 +216,8 @@ internal sealed class ShoutcastServer(string password)
         }
     }
 
-    /// <summary>
-    /// Takes the stream for a new source, unless it already has one: a stream has one source.
-    /// </summary>
-    private bool Claim(int sid)
+    private static bool Claim(StreamState stream)
     {
-        var stream = Stream(sid);
         lock (stream)
         {
             if (stream.SourceConnected)
