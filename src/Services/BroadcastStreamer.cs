@@ -72,12 +72,22 @@ public sealed class BroadcastStreamer : IDisposable
             return;
         }
 
-        OpenConnection(settings);
-        SendIcecastHeaders(settings);
-        // The handshake is checked before the encoder starts, so a rejected login never receives
-        // audio.
-        ValidateIcecastHandshake();
-        StartWriter();
+        try
+        {
+            OpenConnection(settings);
+            SendIcecastHeaders(settings);
+            // The handshake is checked before the encoder starts, so a rejected login never
+            // receives audio.
+            ValidateIcecastHandshake();
+            StartWriter();
+        }
+        catch
+        {
+            // A failed start closes its socket, as the Shoutcast attempts do.
+            DisposeConnection();
+            throw;
+        }
+
         SetStatus("Icecast yayını başladı");
     }
 
@@ -116,10 +126,14 @@ public sealed class BroadcastStreamer : IDisposable
 
         try
         {
-            // The worker gets at most one second to leave; a slow network write may still be
-            // running when the connection below is disposed, and any exception from that wait is
-            // ignored.
-            _workerTask?.Wait(TimeSpan.FromSeconds(1));
+            // The worker gets one second to leave; a slow network write that still runs then is
+            // ended by shutting the socket down, and the worker is awaited, so the writer below is
+            // never flushed or disposed while in use. Any exception from these steps is ignored.
+            if (_workerTask?.Wait(TimeSpan.FromSeconds(1)) == false)
+            {
+                _tcpClient?.Client.Shutdown(SocketShutdown.Both);
+                _workerTask.Wait();
+            }
         }
         catch
         {
@@ -572,8 +586,16 @@ public sealed class BroadcastStreamer : IDisposable
 
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.Authorization = BuildBasicAuth(string.IsNullOrWhiteSpace(settings.Username) ? "source" : settings.Username.Trim(), settings.Password);
-        using var response = await _metadataClient.SendAsync(request, cancellationToken);
-        return response.IsSuccessStatusCode;
+        // An unreachable or slow server gives false, as on the Shoutcast path.
+        try
+        {
+            using var response = await _metadataClient.SendAsync(request, cancellationToken);
+            return response.IsSuccessStatusCode;
+        }
+        catch
+        {
+            return false;
+        }
     }
 
     private async Task<bool> TryUpdateShoutcastMetadataAsync(Models.EncoderTarget settings, string songTitle, CancellationToken cancellationToken)

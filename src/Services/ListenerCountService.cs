@@ -67,7 +67,7 @@ public sealed class ListenerCountService
             }
             else if (source.ValueKind == JsonValueKind.Object)
             {
-                return SourceMatches(source, normalizedMount) ? ReadListeners(source) : ReadListeners(source);
+                return SourceMatches(source, normalizedMount) ? ReadListeners(source) : null;
             }
         }
         catch

@@ -1,5 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Encoder.Models;
 using Encoder.Services;
+using NAudio.Wave;
 using Xunit;
 
 namespace Encoder.Tests;
@@ -102,5 +106,49 @@ public class AudioEngineTests
         engine.StartBroadcast([IcecastTarget(server)], 85);
 
         WaitForMp3(server);
+    }
+
+    [Fact]
+    public void StopDuringAStalledWriteLeavesWholeMp3Frames()
+    {
+        // The server takes the login and reads nothing more until the streamer has stopped; small
+        // segments (TCP_MAXSEG on Linux) and a small buffer soon make a write of the streamer block.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Server.ReceiveBufferSize = 4096;
+        listener.Server.SetRawSocketOption(6, 2, BitConverter.GetBytes(536));
+        listener.Start();
+        using var stopped = new ManualResetEventSlim();
+        TcpClient? server = null;
+        var received = Task.Factory.StartNew(() =>
+        {
+            using var client = server = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            var head = string.Empty;
+            while (!head.EndsWith("\r\n\r\n") && stream.ReadByte() is var next and >= 0)
+            {
+                head += (char)next;
+            }
+
+            stream.Write(Encoding.ASCII.GetBytes(Accepted));
+            stopped.Wait();
+            var data = new MemoryStream();
+            stream.CopyTo(data);
+            return data.ToArray();
+        }, TaskCreationOptions.LongRunning);
+        using var streamer = new BroadcastStreamer();
+        streamer.Start(new EncoderTarget { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port }, new WaveFormat(44_100, 16, 2));
+        var second = new byte[44_100 * 4];
+        for (var i = 0; i < 20; i++)
+        {
+            streamer.EnqueuePcm(second, 0, second.Length);
+        }
+
+        TestSupport.WaitUntil(() => server?.Available > 0, "MP3 data at the server");
+        Thread.Sleep(500);
+        streamer.Stop();
+        stopped.Set();
+
+        TestSupport.AssertMp3Frames(received.Result);
+        listener.Stop();
     }
 }

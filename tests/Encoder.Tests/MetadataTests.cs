@@ -50,6 +50,16 @@ public class MetadataTests
     }
 
     [Fact]
+    public async Task IcecastServerThatDoesNotAnswerGivesFalse()
+    {
+        using var server = new TestServer(head => head.StartsWith("GET ") ? null : "HTTP/1.0 200 OK\r\n\r\n");
+        var target = Target(server, "Icecast");
+        using var streamer = StartStreaming(target);
+
+        Assert.False(await streamer.TryUpdateMetadataAsync(target, "Şarkı"));
+    }
+
+    [Fact]
     public async Task ShoutcastTriesAdminCgiInOrderUntilOneAnswers()
     {
         using var server = new TestServer(head =>
